@@ -19,8 +19,14 @@ using Microsoft.Win32;
 /// on a worker thread.
 /// </summary>
 static class ValnoLorLauncher {
+#if STUBS
+  // The stand-in update server of stubs/UpdateServer, and the public half of its key (stubs/update-key.xml).
+  const string Server = "http://localhost:8099";
+  const string PublicKey = "<RSAKeyValue><Modulus>vroIsMcvhDTD/DwJrdHT3fQM2pdBUZMZk2OeaPAnv8Q459VOSZlZIWMa38h8Ti2Sm8W/Zw5aRJcCZi7dH2hlyF5cJH0WCyD4x/O8SVCm22pA93S5NDKDRFdVz4VhRwMZrWiYQ0jycv3aSF5g+WSmlulGp3igoTKePVro/ayKFtACcGbUKlMxR7ZoaaJGZyGEFFOo4H+yH2nmPZ51DsqEeczkl9WqeWZ9+dHkwYaJfA9XM+swWdKYXEnAAxm1XWDDy0mEhxK0Awugkel++PrhD0zpyzRPnzkBTrjPzsOC4haU+Q8IeXbA8m11xe496iIrfOZrgr6ttfyBreJSKwn6dQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+#else
   const string Server = "http://auth.launcher.example:8099";
   const string PublicKey = "<RSAKeyValue><Modulus>zmLMxH7ceuBZCkvO34EJweVEHgb7rGsZWSCzM48v9jfAMd7JYfVF0fgw/sxLOywNrcYSrWjZQyhlWuuKbi/3W9dt8U2QayaRj4WUO4009NvmtT2SctozjIMb6+8GFIMejugB76pH293quqcdygoR0HZzaarhLIIXz3SYjUYpf1TolNTg6b8APeW7pXdbOPZScTHEDWY9DmvGIgMUgGAGCW7wDTYZoFXaMYBqVcJpcM9tjF//jffEGnW57JByciic2f0l2oBBwPj45EGkmDrgceO9uT25k6f3MTNtYmUQcSPtzVZPuGb5z2wuaTNku4Hv+YSr1R0sTC6s7S0VgtkaeJdLNy9NaSVU7qrVLzjn1VQrLlrzjAhopPspeJT/3ttBY7j/zkiQa3R3B/i0do2tjog68SetW3cy5uTLotSlO4OhoXiZrg96w8STgOlidZoGtBc/FEeqEfTNnjRm/Fw1mZ5dLPx9eQgP/JN1jdxNaTA6v54jhX6HZuz4BZsWf2aR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+#endif
   const string SelfName = "ValnoLor.exe";
   const string Site = "https://launcher.example/";
   static string Root, StateFile;
@@ -39,9 +45,9 @@ static class ValnoLorLauncher {
 
   [STAThread]
   static int Main(string[] Args) {
-    // BaseDirectory ends in a backslash; it is trimmed so Root compares equal to the bare folder
+    // BaseDirectory ends in a separator; it is trimmed so Root compares equal to the bare folder
     // paths tested in IsGameFolder.
-    Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+    Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
     StateFile = Path.Combine(Root, @"Game\.installed.json");
     CheckOnly = Args.Length > 0 && Args[0].Trim('-', '/').ToLowerInvariant() == "check";
     Language = ReadLanguage();
@@ -294,7 +300,7 @@ static class ValnoLorLauncher {
       foreach (string Found in Directory.GetFiles(GameDir, "*", SearchOption.AllDirectories)) {
         // Paths are compared through LocalPath on both sides, case-insensitively. The state file
         // and anything under a Saved folder anywhere below Game are kept.
-        if (Needed.Contains(Found) || string.Equals(Found, StateFile, StringComparison.OrdinalIgnoreCase) || Found.Substring(GameDir.Length).IndexOf("\\Saved\\", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+        if (Needed.Contains(Found) || string.Equals(Found, StateFile, StringComparison.OrdinalIgnoreCase) || Found.Substring(GameDir.Length).IndexOf(Path.DirectorySeparatorChar + "Saved" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0) continue;
         TryDelete(Found);
       }
 
@@ -500,7 +506,7 @@ static class ValnoLorLauncher {
   /// <summary>
   /// Manifest paths use forward slashes and are resolved relative to Root.
   /// </summary>
-  static string LocalPath(string ManifestPath) { return Path.Combine(Root, ManifestPath.Replace('/', '\\')); }
+  static string LocalPath(string ManifestPath) { return Path.Combine(Root, ManifestPath.Replace('/', Path.DirectorySeparatorChar)); }
 
   static byte[] Fetch(string Url) {
     HttpWebRequest R = (HttpWebRequest)WebRequest.Create(Url);
