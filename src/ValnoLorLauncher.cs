@@ -449,7 +449,7 @@ static class ValnoLorLauncher {
   // A copy of the launcher on its own asks for a folder of its own – the game is downloaded there, the user
   // need not keep a separate archive folder.
   static void InstallElsewhere() {
-    string Default = Path.Combine(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)), @"Games\ValnoLor");
+    string Default = Path.Combine(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System) + Path.DirectorySeparatorChar), @"Games\ValnoLor");
     while (true) {
       string Folder = InstallForm.Ask(Default);
       if (Folder == null) return;
