@@ -71,7 +71,7 @@ internal class InstallForm : Form
 		Controls.Add(cancel);
 	}
 
-	private static Button MakeButton(string Caption, Point At, int Width)
+	internal static Button MakeButton(string Caption, Point At, int Width)
 	{
 		return new Button
 		{

@@ -36,18 +36,18 @@ internal class LauncherForm : Form
 		catch (Exception)
 		{
 		}
-		Website = MakeButton(new Point(18, 150), 96);
+		Website = InstallForm.MakeButton("", new Point(18, 150), 96);
 		Website.Click += delegate
 		{
 			ValnoLorLauncher.OpenSite();
 		};
-		Language = MakeButton(new Point(122, 150), 96);
+		Language = InstallForm.MakeButton("", new Point(122, 150), 96);
 		Language.Click += delegate
 		{
 			ValnoLorLauncher.ChooseLanguage(!ValnoLorLauncher.IsRussian());
 			ShowTexts();
 		};
-		Pause = MakeButton(new Point(316, 150), 116);
+		Pause = InstallForm.MakeButton("", new Point(316, 150), 116);
 		Pause.Visible = false;
 		Pause.Click += delegate
 		{
@@ -62,7 +62,7 @@ internal class LauncherForm : Form
 			}
 			ShowTexts();
 		};
-		Play = MakeButton(new Point(440, 150), 102);
+		Play = InstallForm.MakeButton("", new Point(440, 150), 102);
 		Play.Enabled = false;
 		Play.Click += delegate
 		{
@@ -75,20 +75,6 @@ internal class LauncherForm : Form
 		Controls.Add(Pause);
 		Controls.Add(Play);
 		ShowTexts();
-	}
-
-	private static Button MakeButton(Point At, int Width)
-	{
-		return new Button
-		{
-			Font = new Font("Segoe UI", 9.5f),
-			Location = At,
-			Size = new Size(Width, 30),
-			FlatStyle = FlatStyle.Flat,
-			ForeColor = Color.FromArgb(232, 196, 120),
-			BackColor = Color.FromArgb(44, 38, 42),
-			FlatAppearance = { BorderColor = Color.FromArgb(120, 96, 64) }
-		};
 	}
 
 	// Puts every caption in the current language and repaints the rest.
