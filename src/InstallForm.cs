@@ -119,15 +119,19 @@ internal class InstallForm : Form
 					'"'
 				});
 				// Length over 3 rejects bare roots like "C:\" and short relative forms.
-				// IsPathRooted alone would let "\Games" through, which GetFullPath puts on the
-				// current drive.
+				// IsPathRooted alone would let "\Games" and "D:Games" through, which GetFullPath
+				// puts on the current drive or folder; their root is not the full path's.
 				if (typed.Length > 3 && Path.IsPathRooted(typed))
 				{
 					try
 					{
 						// GetFullPath throws on illegal characters or unsupported formats. The
 						// empty catch then shows the same warning and reopens the dialog.
-						return WithOwnFolder(Path.GetFullPath(typed));
+						string full = Path.GetFullPath(typed);
+						if (string.Equals(Path.GetPathRoot(full), Path.GetPathRoot(typed), StringComparison.OrdinalIgnoreCase))
+						{
+							return WithOwnFolder(full);
+						}
 					}
 					catch (Exception)
 					{

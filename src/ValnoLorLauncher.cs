@@ -152,13 +152,14 @@ static class ValnoLorLauncher {
     Say("Checking for updates...", "Проверяю обновления...");
     byte[] ManifestBytes, Signature;
     // Without a manifest the game is still allowed to start with the installed version. GameIsHere
-    // then decides whether that version exists.
+    // then decides whether that version exists. Check mode counts it as a failed update.
     try {
       ManifestBytes = Fetch(Server + "/manifest.json");
       Signature = Fetch(Server + "/manifest.sig");
     }
     catch (Exception E) {
       Log("update server: " + E.Message);
+      if (CheckOnly) throw;
       ReadyVersion = InstalledVersion();
       ReadyEnglish = "The update server cannot be reached – you can play the version you have.";
       ReadyRussian = "Сервер обновлений недоступен – можно играть в текущую версию.";

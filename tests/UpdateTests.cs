@@ -33,6 +33,8 @@ public class UpdateTests
 			Assert.Equal(0, Run(game, "check"));
 			Assert.Contains("3 files, 0 to fetch", Log(game));
 		}
+		// With the server gone nothing is updated, and check mode says so.
+		Assert.Equal(1, Run(game, "check"));
 	}
 
 	[Fact]
