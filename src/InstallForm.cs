@@ -1,9 +1,6 @@
 using System;
-using System.ComponentModel;
 using System.Drawing;
 using System.IO;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal class InstallForm : Form
@@ -90,10 +87,7 @@ internal class InstallForm : Form
 	{
 		// Removes trailing separators, because GetFileName of "D:\ValnoLor\" is empty and the
 		// folder would be added twice.
-		string trimmed = Chosen.TrimEnd(new char[]
-		{
-			Path.DirectorySeparatorChar
-		});
+		string trimmed = Chosen.TrimEnd(Path.DirectorySeparatorChar);
 		if (!Path.GetFileName(trimmed).Equals("ValnoLor", StringComparison.OrdinalIgnoreCase))
 		{
 			// The separator is appended so a drive like "D:" gives "D:\ValnoLor", not the
@@ -105,7 +99,7 @@ internal class InstallForm : Form
 
 	/// <summary>
 	/// Shows the dialog until the user gives a usable path or cancels. Returns the full path,
-	/// always ending in an ValnoLor folder, or null on Cancel or close.
+	/// always ending in a ValnoLor folder, or null on Cancel or close.
 	/// </summary>
 	public static string Ask(string Suggested)
 	{
@@ -114,10 +108,7 @@ internal class InstallForm : Form
 			while (form.ShowDialog() == DialogResult.OK)
 			{
 				// Quotes are stripped so a path pasted as "C:\Games" is accepted.
-				string typed = form.Folder.Text.Trim().Trim(new char[]
-				{
-					'"'
-				});
+				string typed = form.Folder.Text.Trim().Trim('"');
 				// Length over 3 rejects bare roots like "C:\" and short relative forms.
 				// IsPathRooted alone would let "\Games" and "D:Games" through, which GetFullPath
 				// puts on the current drive or folder; their root is not the full path's.
