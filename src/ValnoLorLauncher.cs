@@ -177,13 +177,13 @@ static class ValnoLorLauncher {
     Dictionary<string, object> Manifest = J.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(ManifestBytes));
     string Version = Convert.ToString(Manifest["version"]);
 
-    var Old = new List<Dictionary<string, object>>();
+    var Files = new List<Dictionary<string, object>>();
     foreach (object O in (System.Collections.IEnumerable)Manifest["files"]) {
       Dictionary<string, object> F = (Dictionary<string, object>)O;
       string P = Convert.ToString(F["path"]);
       // Files of the PowerShell launcher are skipped; they are deleted after the update.
       if (P == "Launcher.ps1" || P == "Launcher.exe") continue;
-      Old.Add(F);
+      Files.Add(F);
     }
 
     Dictionary<string, Dictionary<string, object>> State = new Dictionary<string, Dictionary<string, object>>();
@@ -197,10 +197,10 @@ static class ValnoLorLauncher {
       } catch (Exception) { }
     }
 
-    var Fetch2 = new List<Dictionary<string, object>>();
+    var ToFetch = new List<Dictionary<string, object>>();
     long BytesToFetch = 0;
     int Index = 0;
-    foreach (Dictionary<string, object> F in Old) {
+    foreach (Dictionary<string, object> F in Files) {
       Index++;
       string P = Convert.ToString(F["path"]), Local = LocalPath(P);
       long Size = Convert.ToInt64(F["size"]);
@@ -216,19 +216,19 @@ static class ValnoLorLauncher {
           // the same to the tick. A known file whose mtime differs is fetched again without being
           // hashed.
           if (HaveState && Convert.ToString(Known["sha256"]) == Hash && Convert.ToInt64(Known["mtime"]) == Info.LastWriteTimeUtc.Ticks) Unchanged = true;
-          else if (!HaveState) { Say(string.Format("Checking the game's files ({0} of {1})...", Index, Old.Count), string.Format("Проверяю файлы игры ({0} из {1})...", Index, Old.Count), (int)(1000L * Index / Math.Max(1, Old.Count))); Unchanged = Sha256(Local) == Hash; }
+          else if (!HaveState) { Say(string.Format("Checking the game's files ({0} of {1})...", Index, Files.Count), string.Format("Проверяю файлы игры ({0} из {1})...", Index, Files.Count), (int)(1000L * Index / Math.Max(1, Files.Count))); Unchanged = Sha256(Local) == Hash; }
         }
       }
       // BytesToFetch is the total the progress bar runs against. Packed files count their unpacked
-      // size, because Done2 counts decompressed bytes.
-      if (!Unchanged) { Fetch2.Add(F); BytesToFetch += Size; }
+      // size, because BytesDone counts decompressed bytes.
+      if (!Unchanged) { ToFetch.Add(F); BytesToFetch += Size; }
     }
-    Log(string.Format("version {0}: {1} files, {2} to fetch ({3} bytes)", Version, Old.Count, Fetch2.Count, BytesToFetch));
+    Log(string.Format("version {0}: {1} files, {2} to fetch ({3} bytes)", Version, Files.Count, ToFetch.Count, BytesToFetch));
 
-    long Done2 = 0;
+    long BytesDone = 0;
     byte[] Buffer = new byte[1 << 20];
     bool SelfUpdated = false;
-    foreach (Dictionary<string, object> F in Fetch2) {
+    foreach (Dictionary<string, object> F in ToFetch) {
       string P = Convert.ToString(F["path"]), Hash = Convert.ToString(F["sha256"]);
       bool Packed = F.ContainsKey("gz") && Convert.ToBoolean(F["gz"]);
       bool IsSelf = string.Equals(P, SelfName, StringComparison.OrdinalIgnoreCase);
@@ -247,16 +247,16 @@ static class ValnoLorLauncher {
           using (HttpWebResponse Response = (HttpWebResponse)R.GetResponse()) {
             // A server that ignores the Range header sends the whole file. Progress is then rolled
             // back and the part file is rewritten from the start.
-            if (Again && Response.StatusCode != HttpStatusCode.PartialContent) { Done2 -= Got; Got = 0; Again = false; }
+            if (Again && Response.StatusCode != HttpStatusCode.PartialContent) { BytesDone -= Got; Got = 0; Again = false; }
             using (Stream Input = Response.GetResponseStream())
             using (Stream Source = Packed ? new System.IO.Compression.GZipStream(Input, System.IO.Compression.CompressionMode.Decompress) : Input)
             using (FileStream Output = Again ? new FileStream(Part, FileMode.Append, FileAccess.Write) : File.Create(Part)) {
-              int Got2;
-              while ((Got2 = Source.Read(Buffer, 0, Buffer.Length)) > 0) {
-                Output.Write(Buffer, 0, Got2);
-                Done2 += Got2;
-                Got += Got2;
-                Downloading(Version, Done2, BytesToFetch);
+              int BytesRead;
+              while ((BytesRead = Source.Read(Buffer, 0, Buffer.Length)) > 0) {
+                Output.Write(Buffer, 0, BytesRead);
+                BytesDone += BytesRead;
+                Got += BytesRead;
+                Downloading(Version, BytesDone, BytesToFetch);
                 // This is the pause point: it blocks between 1 MB reads while the Going event is
                 // reset.
                 Going.WaitOne();
@@ -269,7 +269,7 @@ static class ValnoLorLauncher {
         } catch (Exception E) {
           if (Tried >= 5) { TryDelete(Part); throw new Exception(T("could not download ", "не удалось скачать ") + P + ": " + E.Message); }
           Log("download of " + P + " broke off (" + E.Message + "), taken up again");
-          if (Packed) { Done2 -= Got; Got = 0; } // nothing can be saved from a broken .gz – it starts over
+          if (Packed) { BytesDone -= Got; Got = 0; } // nothing can be saved from a broken .gz – it starts over
           Going.WaitOne();
           Thread.Sleep(1500);
         }
@@ -291,11 +291,11 @@ static class ValnoLorLauncher {
         File.Move(Part, Local);
       }
     }
-    Log(string.Format("version {0}: fetched {1} files, {2} bytes", Version, Fetch2.Count, BytesToFetch));
+    Log(string.Format("version {0}: fetched {1} files, {2} bytes", Version, ToFetch.Count, BytesToFetch));
 
     // Remove what is not part of this version – the game's own folder only (the saved game, Game\Saved, is kept)
     HashSet<string> Needed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-    foreach (Dictionary<string, object> F in Old) Needed.Add(LocalPath(Convert.ToString(F["path"])));
+    foreach (Dictionary<string, object> F in Files) Needed.Add(LocalPath(Convert.ToString(F["path"])));
     string GameDir = Path.Combine(Root, "Game");
     if (Directory.Exists(GameDir))
       foreach (string Found in Directory.GetFiles(GameDir, "*", SearchOption.AllDirectories)) {
@@ -306,21 +306,21 @@ static class ValnoLorLauncher {
       }
 
     // Remember the state
-    StringBuilder Saved2 = new StringBuilder();
+    StringBuilder NewState = new StringBuilder();
     // Only files present after the update are recorded. Their mtime is read after the move, which
     // is exactly what the fast check compares against next time.
-    Saved2.Append("{\"version\":").Append(J.Serialize(Version)).Append(",\"files\":[");
+    NewState.Append("{\"version\":").Append(J.Serialize(Version)).Append(",\"files\":[");
     bool First = true;
-    foreach (Dictionary<string, object> F in Old) {
+    foreach (Dictionary<string, object> F in Files) {
       string Local = LocalPath(Convert.ToString(F["path"]));
       if (!File.Exists(Local)) continue;
-      if (!First) Saved2.Append(',');
+      if (!First) NewState.Append(',');
       First = false;
-      Saved2.Append("{\"path\":").Append(J.Serialize(Convert.ToString(F["path"]))).Append(",\"sha256\":").Append(J.Serialize(Convert.ToString(F["sha256"]))).Append(",\"mtime\":").Append(new FileInfo(Local).LastWriteTimeUtc.Ticks).Append('}');
+      NewState.Append("{\"path\":").Append(J.Serialize(Convert.ToString(F["path"]))).Append(",\"sha256\":").Append(J.Serialize(Convert.ToString(F["sha256"]))).Append(",\"mtime\":").Append(new FileInfo(Local).LastWriteTimeUtc.Ticks).Append('}');
     }
-    Saved2.Append("]}");
+    NewState.Append("]}");
     Directory.CreateDirectory(GameDir);
-    File.WriteAllText(StateFile, Saved2.ToString(), new UTF8Encoding(false));
+    File.WriteAllText(StateFile, NewState.ToString(), new UTF8Encoding(false));
 
     // Check mode stops here, before cleanup, the shortcut and any restart.
     if (CheckOnly) return false;
@@ -333,8 +333,8 @@ static class ValnoLorLauncher {
     // the game. The new one finds its own ".old" copy and deletes it.
     if (SelfUpdated) { Process.Start(new ProcessStartInfo(Path.Combine(Root, SelfName)) { WorkingDirectory = Root, UseShellExecute = false }); return false; }
     ReadyVersion = Version;
-    ReadyEnglish = Fetch2.Count > 0 ? string.Format("Updated: {0} files fetched.", Fetch2.Count) : "The game is up to date.";
-    ReadyRussian = Fetch2.Count > 0 ? string.Format("Обновлено: скачано файлов – {0}.", Fetch2.Count) : "Игра обновлена до последней версии.";
+    ReadyEnglish = ToFetch.Count > 0 ? string.Format("Updated: {0} files fetched.", ToFetch.Count) : "The game is up to date.";
+    ReadyRussian = ToFetch.Count > 0 ? string.Format("Обновлено: скачано файлов – {0}.", ToFetch.Count) : "Игра обновлена до последней версии.";
     return true;
   }
 
@@ -390,19 +390,19 @@ static class ValnoLorLauncher {
     try {
       string Target = Path.Combine(Root, SelfName);
       string Link = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ValnoLor.lnk");
-      Type T = Type.GetTypeFromProgID("WScript.Shell");
-      object Shell = Activator.CreateInstance(T);
-      object S = T.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, Shell, new object[] { Link });
-      Type ST = S.GetType();
-      string Current = Convert.ToString(ST.InvokeMember("TargetPath", System.Reflection.BindingFlags.GetProperty, null, S, null));
+      Type ShellType = Type.GetTypeFromProgID("WScript.Shell");
+      object Shell = Activator.CreateInstance(ShellType);
+      object Shortcut = ShellType.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, Shell, new object[] { Link });
+      Type ShortcutType = Shortcut.GetType();
+      string Current = Convert.ToString(ShortcutType.InvokeMember("TargetPath", System.Reflection.BindingFlags.GetProperty, null, Shortcut, null));
       // The shortcut is rewritten only when it points elsewhere, so one the user has customized
       // with the same target stays untouched.
       if (!string.Equals(Current, Target, StringComparison.OrdinalIgnoreCase)) {
-        ST.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, S, new object[] { Target });
-        ST.InvokeMember("Arguments", System.Reflection.BindingFlags.SetProperty, null, S, new object[] { "" });
-        ST.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, S, new object[] { Root });
-        ST.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, S, new object[] { Target + ",0" });
-        ST.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, S, null);
+        ShortcutType.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, Shortcut, new object[] { Target });
+        ShortcutType.InvokeMember("Arguments", System.Reflection.BindingFlags.SetProperty, null, Shortcut, new object[] { "" });
+        ShortcutType.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, Shortcut, new object[] { Root });
+        ShortcutType.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, Shortcut, new object[] { Target + ",0" });
+        ShortcutType.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, Shortcut, null);
       }
     }
     catch (Exception E) { Log("shortcut: " + E.Message); }
@@ -430,7 +430,7 @@ static class ValnoLorLauncher {
     var Ours = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { SelfName, SelfName + ".old", "ReadMe.txt", "launcher.log", "launcher.ini", "Launcher.ps1", "Launcher.exe", "Launcher.ico", "Start.bat", "desktop.ini" };
     // Any file that is not one of the launcher's own marks the folder as foreign, and the user is
     // asked to choose another.
-    foreach (string File2 in Directory.GetFiles(Folder)) if (!Ours.Contains(Path.GetFileName(File2))) return false;
+    foreach (string FilePath in Directory.GetFiles(Folder)) if (!Ours.Contains(Path.GetFileName(FilePath))) return false;
     foreach (string Sub in Directory.GetDirectories(Folder)) { string Name = Path.GetFileName(Sub); if (!Name.Equals("Game", StringComparison.OrdinalIgnoreCase) && !Name.Equals("Redist", StringComparison.OrdinalIgnoreCase)) return false; }
     return true;
   }
